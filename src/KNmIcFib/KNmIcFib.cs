@@ -366,15 +366,15 @@ namespace KNmIcFibBD
             }
             catch (CommunicationException ce)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = ce.Message;
-                return (int)0;
+                return 0;
             }
             catch (TimeoutException te)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = te.Message;
-                return (int)0;
+                return 0;
             }
             catch (Exception ex)
             {
