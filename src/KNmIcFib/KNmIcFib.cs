@@ -499,9 +499,7 @@ namespace KNmIcFibBD
             {
                 object[] pObjs = (object[])pDataIN;
 
-                int returno = com.GenerarRMT(pObjs);
-
-                return returno;
+                return com.GenerarRMT(pObjs);
             }
             catch (FaultException ie)
             {
