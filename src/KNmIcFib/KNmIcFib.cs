@@ -597,7 +597,7 @@ namespace KNmIcFibBD
 
         #endregion
 
-        #region IDispose Members
+        #region IDisposable Members
         void OnChannelFaulted(object sender, System.EventArgs e)
         {
         }
